@@ -56,10 +56,11 @@ namespace HP.tm2.QuickLaunch.ReplaceRotateWithWinMobCenter
          // reopens each one writable.
          List<RegistryKey> screenRotateKeys = eventKey.GetSubKeyNames()
             .Select(subkeyName => new { subkeyName, subkey = eventKey.OpenSubKey(subkeyName) })
-            .Select(aa => new { aa, actionName = aa.subkey.GetValue("ActionName") as string })
+            .Select(aa => { using (aa.subkey) { return new { aa, actionName = aa.subkey.GetValue("ActionName") as string }; } })
             .Where(aa => aa.actionName == "Screen Rotate")
             .Select(aa => eventKey.OpenSubKey(aa.aa.subkeyName, true))
             .ToList();
+         eventKey.Close();
          if (!screenRotateKeys.Any())
          {
             throw new InstallException("QuickLaunch 'Screen Rotate' action not found!");
@@ -75,6 +76,7 @@ namespace HP.tm2.QuickLaunch.ReplaceRotateWithWinMobCenter
             screenRotateKey.SetValue("ApplicationPath", Path.Combine(Environment.GetEnvironmentVariable("ProgramFiles"),
                "Hewlett-Packard\\HP Quick Launch", ApplicationExecutableName));
             #endregion
+            screenRotateKey.Close();
          }
          // The installer framework hands this saved state back to Rollback and Uninstall. It is
          // written only after every matched key has been repointed.
@@ -107,10 +109,11 @@ namespace HP.tm2.QuickLaunch.ReplaceRotateWithWinMobCenter
          }
          List<RegistryKey> screenRotateKeys = eventKey.GetSubKeyNames()
             .Select(subkeyName => new { subkeyName, subkey = eventKey.OpenSubKey(subkeyName) })
-            .Select(aa => new { aa, actionName = aa.subkey.GetValue("ActionName") as string })
+            .Select(aa => { using (aa.subkey) { return new { aa, actionName = aa.subkey.GetValue("ActionName") as string }; } })
             .Where(aa => aa.actionName == "Screen Rotate")
             .Select(aa => eventKey.OpenSubKey(aa.aa.subkeyName, true))
             .ToList();
+         eventKey.Close();
          if (!screenRotateKeys.Any())
          {
             Context.LogMessage("Rollback: No any QuickLaunch 'Screen Rotate' actions found, skipping.");
@@ -138,6 +141,7 @@ namespace HP.tm2.QuickLaunch.ReplaceRotateWithWinMobCenter
             {
                screenRotateKey.SetValue("ApplicationPath", origAppPath);
             }
+            screenRotateKey.Close();
          }
       }
    }

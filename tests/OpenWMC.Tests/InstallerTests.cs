@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Configuration.Install;
+using System.IO;
 using Microsoft.Win32;
 using Xunit;
 using QuickLaunchInstaller = HP.tm2.QuickLaunch.ReplaceRotateWithWinMobCenter.Installer;
@@ -47,6 +48,13 @@ namespace HP.tm2.QuickLaunch.OpenWMC.Tests
          }
       }
 
+      // Mono's registry writes a key's values.xml when the key is closed.
+      private static string SavedValues(string id)
+      {
+         return File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("HOME"),
+            ".mono/registry/CurrentUser/software/hewlett-packard/hp quick launch/event/bezel button", id, "values.xml"));
+      }
+
       [Fact]
       public void InstallRepointsScreenRotateAndUninstallRestoresIt()
       {
@@ -57,6 +65,7 @@ namespace HP.tm2.QuickLaunch.OpenWMC.Tests
 
          installer.Install(state);
 
+         Assert.Contains(LauncherPath, SavedValues("1"));
          Assert.Equal(LauncherPath, ApplicationPath("1"));
          Assert.Equal(LauncherPath, ApplicationPath("2"));
          Assert.Equal(@"C:\Windows\calc.exe", ApplicationPath("3"));
@@ -64,6 +73,7 @@ namespace HP.tm2.QuickLaunch.OpenWMC.Tests
          AddAction("4", "Screen Rotate", @"C:\Other\tool.exe");
          installer.Uninstall(state);
 
+         Assert.Contains(@"C:\Rotate\rotate.exe", SavedValues("1"));
          Assert.Equal(@"C:\Rotate\rotate.exe", ApplicationPath("1"));
          Assert.Equal(@"%ProgramFiles%\Hewlett-Packard\HP Quick Launch\HPSCRCTL.exe", ApplicationPath("2"));
          Assert.Equal(@"C:\Windows\calc.exe", ApplicationPath("3"));
