@@ -56,9 +56,9 @@ namespace HP.tm2.QuickLaunch.ReplaceRotateWithWinMobCenter
          // reopens each one writable.
          List<RegistryKey> screenRotateKeys = eventKey.GetSubKeyNames()
             .Select(subkeyName => new { subkeyName, subkey = eventKey.OpenSubKey(subkeyName) })
-            .Select(aa => { using (aa.subkey) { return new { aa, actionName = aa.subkey.GetValue("ActionName") as string }; } })
-            .Where(aa => aa.actionName == "Screen Rotate")
-            .Select(aa => eventKey.OpenSubKey(aa.aa.subkeyName, true))
+            .Select(entry => { using (entry.subkey) { return new { entry, actionName = entry.subkey.GetValue("ActionName") as string }; } })
+            .Where(action => action.actionName == "Screen Rotate")
+            .Select(action => eventKey.OpenSubKey(action.entry.subkeyName, true))
             .ToList();
          eventKey.Close();
          if (!screenRotateKeys.Any())
@@ -109,9 +109,9 @@ namespace HP.tm2.QuickLaunch.ReplaceRotateWithWinMobCenter
          }
          List<RegistryKey> screenRotateKeys = eventKey.GetSubKeyNames()
             .Select(subkeyName => new { subkeyName, subkey = eventKey.OpenSubKey(subkeyName) })
-            .Select(aa => { using (aa.subkey) { return new { aa, actionName = aa.subkey.GetValue("ActionName") as string }; } })
-            .Where(aa => aa.actionName == "Screen Rotate")
-            .Select(aa => eventKey.OpenSubKey(aa.aa.subkeyName, true))
+            .Select(entry => { using (entry.subkey) { return new { entry, actionName = entry.subkey.GetValue("ActionName") as string }; } })
+            .Where(action => action.actionName == "Screen Rotate")
+            .Select(action => eventKey.OpenSubKey(action.entry.subkeyName, true))
             .ToList();
          eventKey.Close();
          if (!screenRotateKeys.Any())
